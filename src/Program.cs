@@ -74,8 +74,10 @@ namespace AutoUpdater
                         var psi = new ProcessStartInfo
                         {
                             FileName = tempSelf,
-                            Arguments = string.Join(" ", Array.ConvertAll(args, a => a.Contains(" ") ? $"\"{a}\"" : a)),
-                            WorkingDirectory = tempDir,
+                            // Nhân đôi các dấu \ ở cuối tham số để chúng không thoát dấu " đóng
+                            Arguments = string.Join(" ", Array.ConvertAll(args, a => a.Contains(" ") ? $"\"{a}{new string('\\', a.Length - a.TrimEnd('\\').Length)}\"" : a)),
+                            // Giữ thư mục làm việc hiện tại để đường dẫn tương đối trong tham số vẫn đúng
+                            WorkingDirectory = Environment.CurrentDirectory,
                             UseShellExecute = true
                         };
                         Process.Start(psi);
