@@ -53,7 +53,7 @@ namespace AutoUpdater
 
             // AV/Windows Defender đôi khi chặn quyền ghi vào file EXE đang được Updater mở.
             // Cách lách: Tự COPY chính AutoUpdater.exe ra thư mục Temp và RE-LAUNCH nó từ đó!
-            string selfPath = System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
+            string selfPath = Process.GetCurrentProcess().MainModule?.FileName;
 
             try
             {
@@ -87,7 +87,7 @@ namespace AutoUpdater
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Debug.WriteLine("[Updater] Lỗi spawn sang temp: " + ex.Message);
+                Debug.WriteLine("[Updater] Lỗi spawn sang temp: " + ex.Message);
             }
 
             try
@@ -113,7 +113,7 @@ namespace AutoUpdater
                     catch (ArgumentException) { /* PID đã không tồn tại — OK, tiếp tục */ }
                     catch (Exception ex)
                     {
-                        System.Diagnostics.Debug.WriteLine("[Updater] Lỗi chờ process cha: " + ex.Message);
+                        Debug.WriteLine("[Updater] Lỗi chờ process cha: " + ex.Message);
                     }
                 }
 
